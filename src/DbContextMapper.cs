@@ -232,13 +232,9 @@ namespace CALLATIA.Db
                     }
                 }
 
-                // A virtual table with an empty name is never added, so the indexer below throws
-                // KeyNotFoundException rather than reaching the null check. A type seen twice
+                // A virtual table may have no name and is added all the same. A type seen twice
                 // makes Add throw.
-                if (!string.IsNullOrEmpty(tableName))
-                {
-                    TableMapByType.Add(tableType, new TableProps { Name = tableName });
-                }
+                TableMapByType.Add(tableType, new TableProps { Name = tableName });
 
                 var tableProps = TableMapByType[tableType] ?? throw new KeyNotFoundException($"No tableProps for table type \"{tableType.Name}\" found");
 
@@ -326,10 +322,10 @@ namespace CALLATIA.Db
                     {
                         var columnName = columnAliasAttr.Name;
 
-                        // The indexer throws if the EF model has no entry for this type, instead
-                        // of reaching the null check; for virtual tables the check is skipped
-                        // entirely. A mismatch only logs, and the name is stored anyway.
-                        if (!isVirtualTable && (tableToColumns is null || tableToColumns[tableType] is null || string.IsNullOrWhiteSpace(columnName) || !tableToColumns[tableType].Values.Contains(columnName)))
+                        // For virtual tables the check is skipped entirely. A type without
+                        // columns in the EF model or the column lists, or a mismatch, only logs,
+                        // and the name is stored anyway.
+                        if (!isVirtualTable && (tableToColumns is null || !tableToColumns.TryGetValue(tableType, out var dbColumns) || dbColumns is null || string.IsNullOrWhiteSpace(columnName) || !dbColumns.Values.Contains(columnName)))
                         {
                             Log.Warning("No matching EF type for column \"{ColumnName}\" in table \"{TableName}\"", columnName, tableType.Name);
                         }
@@ -483,9 +479,9 @@ namespace CALLATIA.Db
                 return null;
             }
 
-            // Lowercases the first letter of the database column name, not the field name, e.g.
-            // "OrderId" becomes "orderId"; an empty column name throws here.
-            return ColumnNameByTableType[tableType].Select(x => convertFieldNameToFirstLetterLowercase ? $"{char.ToLower(x.Value[0])}{x.Value.Substring(1)}" : x.Value);
+            // With the flag set, the field (property) name comes back with its first letter
+            // lowercased, e.g. "OrderId" becomes "orderId"; without it, the column names.
+            return ColumnNameByTableType[tableType].Select(x => convertFieldNameToFirstLetterLowercase ? $"{char.ToLower(x.Key[0])}{x.Key.Substring(1)}" : x.Value);
         }
 
         public TableProps GetTableProps(Type tableType)

@@ -79,11 +79,12 @@ namespace CALLATIA.Db
                         return selection.SelectionSet?.Selections;
                     }
 
-                    // Only the first field with children is descended into; its siblings are never
-                    // visited, even when the nested search finds no match.
+                    // A nested search that finds no match hands back its input unchanged, and the
+                    // siblings are searched next.
                     if (selection.SelectionSet?.Selections.Count > 0)
                     {
-                        return ExtractSqlProjectionsFromSelections(selection.SelectionSet.Selections, targetSelection);
+                        var nested = ExtractSqlProjectionsFromSelections(selection.SelectionSet.Selections, targetSelection);
+                        if (!ReferenceEquals(nested, selection.SelectionSet.Selections)) return nested;
                     }
                 }
             }
