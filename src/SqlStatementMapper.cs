@@ -419,7 +419,7 @@ namespace CALLATIA.Db
 			var strippedFieldName = "";
 			var segmentMatched = false;
 			// Column and filter names are always looked up on T, even inside nested and/or groups.
-			ColumnProps columnProps = ContextMapper.GetColumnProps(TableType, name);
+			ColumnProps columnProps = ContextMapper.GetColumnProps(TableType, ContextMapper.GetFieldNameFromGraphQlColumnName(TableType, name) ?? name);
 			if (columnProps is null) {
 				strippedFieldName = GetStrippedFieldName(TableType, name);
 				if (!string.IsNullOrEmpty(strippedFieldName)) {
@@ -453,13 +453,10 @@ namespace CALLATIA.Db
 						ExtractSqlFilters(filterStatus, item, sqlQueryConcatenationResult);
 					}
 				}
-				// An empty group adds nothing, so it never yields an empty bracket.
+				// An empty group adds nothing, so it never yields an empty bracket. The group holds
+				// together with the other fields of its filter object; only its items are ORed.
 				if (sqlQueryConcatenationResult.SqlQuery.Clauses.Count > 0) {
-					if (isOrJunction) {
-						result.SqlQuery.OrWhere(q => sqlQueryConcatenationResult.SqlQuery);
-					} else {
-						result.SqlQuery.Where(q => sqlQueryConcatenationResult.SqlQuery);
-					}
+					result.SqlQuery.Where(q => sqlQueryConcatenationResult.SqlQuery);
 				}
 			} else if (filterStatus.SegmentType == SqlFilterObjectType.SqlColumn) {
 				string? operand = null;
@@ -522,6 +519,7 @@ namespace CALLATIA.Db
 					filterStatus.Operand = operand;
 					filterStatus.SegmentType = SqlFilterObjectType.SqlOperator;
 					ExtractSqlFilters(filterStatus, field?.Value, result);
+					filterStatus.SegmentType = SqlFilterObjectType.SqlColumn;
 				}
 			}
 			// Names that are neither columns, groups nor operators are tried as named query
@@ -554,9 +552,9 @@ namespace CALLATIA.Db
 			// NULL. Other operators with null are dropped, as is any status with no column or
 			// operand.
 			if ((value is not null || filterStatus.Operation == SqlFilterOperations.Equals || filterStatus.Operation == SqlFilterOperations.NotEquals) && !string.IsNullOrWhiteSpace(filterStatus.Column) && !string.IsNullOrWhiteSpace(filterStatus.Operand)) {
-				// The column is qualified as "alias.column" when a table alias is known.
-				// FilterSqlQueryClauses later matches on that prefix.
-				var column = (string.IsNullOrEmpty(filterStatus.TableAlias) ? "" : filterStatus.TableAlias + ".") + filterStatus.Column;
+				// The column is qualified as "alias.column" when a table alias is known and
+				// UseTableAliasesInSqlFilter is on. FilterSqlQueryClauses later matches on that prefix.
+				var column = (!Options.UseTableAliasesInSqlFilter || string.IsNullOrEmpty(filterStatus.TableAlias) ? "" : filterStatus.TableAlias + ".") + filterStatus.Column;
 				switch (filterStatus.Operation) {
 					case SqlFilterOperations.In:
 					case SqlFilterOperations.NotIn:
@@ -596,14 +594,14 @@ namespace CALLATIA.Db
 						query.WhereNotEnds(column, value, caseSensitive);
 						break;
 					case SqlFilterOperations.Like:
-						query.WhereLike(column, value, caseSensitive, "\\");
+						query.Not(filterStatus.IsInverted).WhereLike(column, value, caseSensitive, "\\");
 						break;
 					case SqlFilterOperations.Equals:
 					case SqlFilterOperations.NotEquals:
 						if (value is null) {
 							query.Not(filterStatus.Operation == SqlFilterOperations.NotEquals).WhereNull(column);
 						} else {
-							query.Not(filterStatus.Operation == SqlFilterOperations.NotEquals).Where(column, filterStatus.Operand, value);
+							query.Where(column, filterStatus.Operand, value);
 						}
 						break;
 					case SqlFilterOperations.GreaterThan:
