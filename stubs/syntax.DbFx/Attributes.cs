@@ -27,7 +27,7 @@ namespace syntax.DbFx.Attributes
     /// Maps a class to a database table (or, when virtual, to no table at all).
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
-    public class TableAliasAttribute : Attribute, IAliasAttribute, INameAttribute
+    public class TableAliasAttribute : Attribute
     {
         public string Name { get; set; }
         public string? Alias { get; set; }
@@ -41,7 +41,7 @@ namespace syntax.DbFx.Attributes
     /// Maps a property to a column, with its alias in generated SQL.
     /// </summary>
     [AttributeUsage(AttributeTargets.Property, AllowMultiple = false)]
-    public class ColumnAliasAttribute : Attribute, IAliasAttribute, INameAttribute
+    public class ColumnAliasAttribute : Attribute
     {
         public string Name { get; set; }
         public string? Alias { get; set; }
