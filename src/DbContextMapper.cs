@@ -59,33 +59,34 @@ namespace CALLATIA.Db
             {
                 if (_relatedTableTypeByVirtualColumnName == null)
                 {
-                    // Only tables with at least one relation get an entry, and a duplicate virtual
-                    // column name within a table keeps the first relation. ToDictionary on
-                    // Relations throws on duplicate or null VirtualColumnName before the lock is
-                    // taken.
+                    // Only tables with at least one relation get an entry, a relation without a
+                    // virtual column name is left out, and a duplicate virtual column name within
+                    // a table keeps the first relation.
                     var temp = TableMapByType
                         .Where(kv => kv.Value.Type != null && kv.Value.Relations != null && kv.Value.Relations.Any())
-                        .ToDictionary(kv => kv.Key, kv => kv.Value.Relations.ToDictionary(x => x.VirtualColumnName, x => x.RelatedTableType));
+                        .ToDictionary(kv => kv.Key, kv => kv.Value.Relations.Where(x => x.VirtualColumnName != null).Select(x => (x.VirtualColumnName, x.RelatedTableType)));
 
                     lock (oLock)
                     {
-                        _relatedTableTypeByVirtualColumnName = new Dictionary<Type, Dictionary<string, Type>>();
+                        // Filled first and published whole, so no reader sees a half-built cache.
+                        var relatedTableTypeByVirtualColumnName = new Dictionary<Type, Dictionary<string, Type>>();
                         foreach (var (tableType, virtualColumnNameToTableType) in temp)
                         {
                             foreach (var (virtualColumnName, relatedTableType) in virtualColumnNameToTableType)
                             {
-                                if (!_relatedTableTypeByVirtualColumnName.ContainsKey(tableType))
+                                if (!relatedTableTypeByVirtualColumnName.ContainsKey(tableType))
                                 {
                                     // Virtual column lookups ignore case, so "Orders" and "orders"
                                     // resolve to the same related type.
-                                    _relatedTableTypeByVirtualColumnName.Add(tableType, new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase));
+                                    relatedTableTypeByVirtualColumnName.Add(tableType, new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase));
                                 }
-                                if (!_relatedTableTypeByVirtualColumnName[tableType].ContainsKey(virtualColumnName))
+                                if (!relatedTableTypeByVirtualColumnName[tableType].ContainsKey(virtualColumnName))
                                 {
-                                    _relatedTableTypeByVirtualColumnName[tableType].Add(virtualColumnName, relatedTableType);
+                                    relatedTableTypeByVirtualColumnName[tableType].Add(virtualColumnName, relatedTableType);
                                 }
                             }
                         }
+                        _relatedTableTypeByVirtualColumnName = relatedTableTypeByVirtualColumnName;
                     }
                 }
                 return _relatedTableTypeByVirtualColumnName;
@@ -125,7 +126,8 @@ namespace CALLATIA.Db
                 {
                     lock (oLock)
                     {
-                        _columnFieldNameByGraphQLName = new Dictionary<Type, Dictionary<string, string>>();
+                        // Filled first and published whole, so no reader sees a half-built cache.
+                        var columnFieldNameByGraphQLName = new Dictionary<Type, Dictionary<string, string>>();
                         foreach (var (tableType, fieldNameToColumnProps) in ColumnPropsByTableTypeAndFieldName)
                         {
                             foreach (var fieldNameToColumnProp in fieldNameToColumnProps.Values)
@@ -135,17 +137,18 @@ namespace CALLATIA.Db
                                 // case.
                                 if (!string.IsNullOrWhiteSpace(fieldNameToColumnProp.GraphQLName) && !string.IsNullOrWhiteSpace(fieldNameToColumnProp.FieldName))
                                 {
-                                    if (!_columnFieldNameByGraphQLName.ContainsKey(tableType))
+                                    if (!columnFieldNameByGraphQLName.ContainsKey(tableType))
                                     {
-                                        _columnFieldNameByGraphQLName.Add(tableType, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
+                                        columnFieldNameByGraphQLName.Add(tableType, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
                                     }
-                                    if (!_columnFieldNameByGraphQLName[tableType].ContainsKey(fieldNameToColumnProp.GraphQLName))
+                                    if (!columnFieldNameByGraphQLName[tableType].ContainsKey(fieldNameToColumnProp.GraphQLName))
                                     {
-                                        _columnFieldNameByGraphQLName[tableType].Add(fieldNameToColumnProp.GraphQLName, fieldNameToColumnProp.FieldName);
+                                        columnFieldNameByGraphQLName[tableType].Add(fieldNameToColumnProp.GraphQLName, fieldNameToColumnProp.FieldName);
                                     }
                                 }
                             }
                         }
+                        _columnFieldNameByGraphQLName = columnFieldNameByGraphQLName;
                     }
                 }
                 return _columnFieldNameByGraphQLName;
@@ -265,8 +268,8 @@ namespace CALLATIA.Db
                     var columnName = columnAliasAttr?.Name ?? propertyInfo.GetCustomAttribute<System.ComponentModel.DataAnnotations.Schema.ColumnAttribute>()?.Name;
                     var columnAlias = columnAliasAttr?.Alias;
 
-                    // A property qualifies with either a column name or an alias, but a property
-                    // with only an alias still throws below because Name must not be null.
+                    // A property qualifies with either a column name or an alias; with only an
+                    // alias its Name stays null, and the select list skips it.
                     if (!string.IsNullOrEmpty(columnName) || !string.IsNullOrEmpty(columnAlias))
                     {
                         var fieldName = setFieldNameAsFirstLetterLowercase
@@ -283,7 +286,7 @@ namespace CALLATIA.Db
                         fieldNameToColumnProps.Add(fieldName, new ColumnProps
                         {
                             Alias = columnAlias,
-                            Name = columnName ?? throw new Exception($"PopulateColumnProperties: No column name for field {propertyInfo.Name}"),
+                            Name = columnName,
                             GraphQLName = graphQLName,
                             FieldName = fieldName,
                             Type = propertyInfo.PropertyType.UnderlyingSystemType,

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -29,6 +31,25 @@ namespace CALLATIA.Db.Tests
             var filter = mapper.GetQueryFilterProps(typeof(Order), "customerName");
             Assert.Equal(("name", typeof(Customer), "CustomerName"), (filter.ColumnName, filter.TableType, filter.FieldName));
             Assert.Null(mapper.GetTableProps(typeof(ArchivedOrder)));
+        }
+
+        [Fact]
+        public void LazyLookupsAreCompleteForConcurrentFirstCallers()
+        {
+            for (var round = 0; round < 100; round++)
+            {
+                var mapper = TestModel.Mapper();
+                var barrier = new Barrier(2);
+
+                void FirstCall()
+                {
+                    barrier.SignalAndWait();
+                    Assert.Equal(typeof(Customer), mapper.GetRelatedTableTypeByVirtualColumnName(typeof(Order), "customer"));
+                    Assert.Equal("comment", mapper.GetFieldNameFromGraphQlColumnName(typeof(Order), "note"));
+                }
+
+                Task.WaitAll(Task.Factory.StartNew(FirstCall, TaskCreationOptions.LongRunning), Task.Factory.StartNew(FirstCall, TaskCreationOptions.LongRunning));
+            }
         }
 
         [Fact]

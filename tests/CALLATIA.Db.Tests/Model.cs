@@ -67,6 +67,10 @@ namespace CALLATIA.Db.Tests
     {
         [ColumnAlias(Name = "order_count")]
         public int OrderCount { get; set; }
+
+        // A relation with no virtual column name: left out of the relation lookup.
+        [TableMapping(RelatedTableType = typeof(Order))]
+        public Order? LastOrder { get; set; }
     }
 
     // Ignored: skipped by the mapper although no table list names it.
