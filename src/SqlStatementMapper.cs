@@ -153,8 +153,8 @@ namespace CALLATIA.Db
 		}
 
 		/// <summary>
-		/// Puts each mandatory field at the front of the list, adding nodes that are missing. Every
-		/// selection is cast to FieldNode, so fragments or inline fragments here would throw.
+		/// Puts each mandatory field at the front of the list, adding nodes that are missing.
+		/// Fragments and inline fragments are neither matched nor counted.
 		/// </summary>
 		private int IncludeMandatoryFields(List<string> splitMarkerColumns, Type relatedTableType, List<ISelectionNode> selectionNodes, int cntTables)
 		{
@@ -162,7 +162,7 @@ namespace CALLATIA.Db
 			if (mandatoryFields != null && selectionNodes.Count > 0) {
 				foreach (var (mandatoryField, columnProps) in mandatoryFields) {
 					SetSplitMarkerColumn(splitMarkerColumns, relatedTableType, cntTables, columnProps);
-					var match = selectionNodes.FirstOrDefault(x => ((FieldNode)x).Name.Value.Equals(mandatoryField));
+					var match = selectionNodes.FirstOrDefault(x => (x as FieldNode)?.Name.Value.Equals(mandatoryField) == true);
 					if (match is null) {
 						if (!string.IsNullOrEmpty(columnProps.FieldName)) {
 							var newMandatoryFieldNode = new FieldNode(null, new NameNode(null, columnProps.FieldName), null, new List<DirectiveNode>(), new List<ArgumentNode>(), null);
@@ -170,7 +170,7 @@ namespace CALLATIA.Db
 							// loop ends up ahead of earlier ones.
 							selectionNodes.Insert(0, newMandatoryFieldNode);
 						}
-					} else if (selectionNodes.Count > 1 && !((FieldNode)selectionNodes[0]).Name.Value.Equals(mandatoryField)) {
+					} else if (selectionNodes.Count > 1 && (selectionNodes[0] as FieldNode)?.Name.Value.Equals(mandatoryField) != true) {
 						selectionNodes.Remove(match);
 						selectionNodes.Insert(0, match); // move the mandatory field to the beginning of the selection node list
 					}
@@ -179,8 +179,8 @@ namespace CALLATIA.Db
 			// Counts leaf columns only, meaning nodes with no selection set. Nested relation
 			// fields are not counted.
 			return selectionNodes.Where(x => {
-				var set = ((FieldNode)x).SelectionSet;
-				return set is null || !set.Selections.Any();
+				var set = (x as FieldNode)?.SelectionSet;
+				return x is FieldNode && (set is null || !set.Selections.Any());
 			}).ToList().Count; // This will traverse the list and get properly count ...
 		}
 

@@ -70,9 +70,8 @@ namespace CALLATIA.Db
         {
             if (selections is not null && !string.IsNullOrWhiteSpace(targetSelection))
             {
-                // The cast to FieldNode throws if a fragment spread or inline fragment appears in
-                // the selections.
-                foreach (FieldNode selection in selections)
+                // Fragment spreads and inline fragments are skipped.
+                foreach (var selection in selections.OfType<FieldNode>())
                 {
                     if (selection.Name.Value.Equals(targetSelection))
                     {

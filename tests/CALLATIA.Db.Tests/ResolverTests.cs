@@ -52,6 +52,14 @@ namespace CALLATIA.Db.Tests
         }
 
         [Fact]
+        public async Task FragmentsInTheSelectionAreSkipped()
+        {
+            var (select, _) = await Run("query { orders { ... on OrderPage { totalCount } ...Page items { total ...Row } } } fragment Page on OrderPage { totalCount } fragment Row on Order { note }");
+
+            Assert.StartsWith("SELECT o.id AS o_id, o.total AS order_total", select);
+        }
+
+        [Fact]
         public async Task NestedFilterWinsAndTopLevelFilterIsTheFallback()
         {
             Assert.Equal("SELECT * WHERE \"o\".\"id\" = @p0", (await Run("{ orders(input: { filter: { id: { eq: 1 } } }, filter: { total: { eq: 2 } }) { totalCount } }")).Where);
