@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 
 namespace CALLATIA.Db
@@ -357,11 +358,13 @@ namespace CALLATIA.Db
 					return filterStatus;
 				case SyntaxKind.FloatValue:
 					var floatValue = node as FloatValueNode;
-					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(double), Convert.ToDouble(floatValue.Value), filterStatus.IsCaseSensitive);
+					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(double), Convert.ToDouble(floatValue.Value, CultureInfo.InvariantCulture), filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.StringValue: // SqlFilterObjectType.SqlValue, 
 					var stringValuNode = node as StringValueNode;
 					var dateDummyValue = DateTime.MinValue;
+					// Reset per value: the status is shared by the items of an and/or group.
+					filterStatus.IsDateType = false;
 					if (filterStatus.Column is not null) {
 						// Date detection uses only the column name: a name ending in "time" or
 						// "date" whose value parses as a DateTime is bound as a DateTime, not as a
@@ -405,7 +408,7 @@ namespace CALLATIA.Db
 								AppendQueryFilter(filterStatus, result.SqlQuery, typeof(bool), boolValues, filterStatus.IsCaseSensitive);
 								break;
 							case SyntaxKind.FloatValue:
-								var floatValues = listValuNode.Items.Select(x => Convert.ToDouble(x.Value)).ToList();
+								var floatValues = listValuNode.Items.Select(x => Convert.ToDouble(x.Value, CultureInfo.InvariantCulture)).ToList();
 								AppendQueryFilter(filterStatus, result.SqlQuery, typeof(double), floatValues, filterStatus.IsCaseSensitive);
 								break;
 						}
@@ -651,11 +654,9 @@ namespace CALLATIA.Db
 		public List<SqlKata.AbstractClause>? FilterSqlQueryClauses(string componentName, List<string> columnsFilter, List<SqlKata.AbstractClause> clauses)
 		{
 			// Keeps only clauses of the given component. Only the first match is then narrowed,
-			// and it is cast as a nested condition, which holds for the bracketed groups
-			// GenerateSqlFilters builds.
+			// when it is a nested condition, as the bracketed groups GenerateSqlFilters builds are.
 			var filteredClauses = clauses is not null ? clauses.Where(x => x.Component.Equals(componentName)).ToList() : null;
-			if (filteredClauses is not null && columnsFilter is not null && filteredClauses.Any()) {
-				var nestedCondition = filteredClauses[0] as SqlKata.NestedCondition<SqlKata.Query>;
+			if (filteredClauses is not null && columnsFilter is not null && filteredClauses.Any() && filteredClauses[0] is SqlKata.NestedCondition<SqlKata.Query> nestedCondition) {
 				var nestedClauses = nestedCondition.Query.Clauses.ToList();
 				var filteredNestedClauses = FilterSqlQueryClauses(columnsFilter, nestedClauses);
 				nestedCondition.Query.Clauses = filteredNestedClauses;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using HotChocolate.Language;
 using Xunit;
@@ -25,6 +26,24 @@ namespace CALLATIA.Db.Tests
             Assert.Equal(new[] { "o.id", "o.comment", "o.total", "o.created_date" }, result.Columns.Select(x => $"{x.TableAlias}.{x.ColumnName}"));
             var queryFilter = Assert.Single(result.Filters);
             Assert.Equal(("name", typeof(Customer), "c"), (queryFilter.FilterName, queryFilter.TableType, queryFilter.TableAlias));
+        }
+
+        [Fact]
+        public void ValuesAreBoundWithTheirOwnTypeInGroupsAndInAnyCulture()
+        {
+            var mapper = new SqlStatementMapper<Order>(TestModel.Mapper());
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var compiled = mapper.SqlCompiler.Compile(mapper.GenerateSqlFilters(Filter("{ or: [{ createdDate: { gt: \"2024-05-01\" } }, { note: { eq: \"open\" } }], total: { gt: 1.5, in: [2.5] } }")).SqlQuery);
+
+                Assert.Equal(new object[] { new DateTime(2024, 5, 1), "open", 1.5, 2.5 }, compiled.Bindings);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]
@@ -76,6 +95,7 @@ namespace CALLATIA.Db.Tests
             var group = Assert.Single(mapper.FilterSqlQueryClauses("where", new() { "c" }, clauses.Take(1).ToList()));
             var nested = Assert.Single(((SqlKata.NestedCondition<SqlKata.Query>)group).Query.Clauses);
             Assert.Equal("c.name", ((SqlKata.BasicCondition)nested).Column);
+            Assert.Equal(2, mapper.FilterSqlQueryClauses("where", new() { "c" }, clauses.AsEnumerable().Reverse().ToList()).Count);
             var conditions = mapper.ConvertQueryClausesToBasicConditions(mapper.GenerateSqlFilters(Filter("{ id: { nin: [3] }, total: { gt: 1 } }")).SqlQuery.Clauses);
             Assert.Equal(("o.id", true, null), (conditions[0].Column, conditions[0].IsNot, conditions[0].Operator));
             Assert.Equal(new long[] { 3 }, conditions[0].Value);
