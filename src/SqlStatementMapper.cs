@@ -88,8 +88,9 @@ namespace CALLATIA.Db
 			var resultColumnsAdded = 0;
 			cntTables++;
 			// The list is copied because IncludeMandatoryFields inserts and reorders nodes, and
-			// the caller's list must stay unchanged.
-			var selectionNodes = new List<ISelectionNode>(selections);
+			// the caller's list must stay unchanged. Fragment spreads and inline fragments are left
+			// out, so every node in the copy is a field.
+			var selectionNodes = new List<ISelectionNode>(selections.OfType<FieldNode>());
 			var resultColumnsAdded_Mandatory = IncludeMandatoryFields(result.SplitMarkerColumns, tableType, selectionNodes, cntTables);
 			// A table is recorded as included only when its selection set has at least one leaf
 			// column after mandatory fields are added.
@@ -154,8 +155,8 @@ namespace CALLATIA.Db
 		}
 
 		/// <summary>
-		/// Puts each mandatory field at the front of the list, adding nodes that are missing.
-		/// Fragments and inline fragments are neither matched nor counted.
+		/// Puts each mandatory field at the front of the list, adding nodes that are missing. Every
+		/// selection is cast to FieldNode; the caller passes fields only.
 		/// </summary>
 		private int IncludeMandatoryFields(List<string> splitMarkerColumns, Type relatedTableType, List<ISelectionNode> selectionNodes, int cntTables)
 		{
@@ -163,7 +164,7 @@ namespace CALLATIA.Db
 			if (mandatoryFields != null && selectionNodes.Count > 0) {
 				foreach (var (mandatoryField, columnProps) in mandatoryFields) {
 					SetSplitMarkerColumn(splitMarkerColumns, relatedTableType, cntTables, columnProps);
-					var match = selectionNodes.FirstOrDefault(x => (x as FieldNode)?.Name.Value.Equals(mandatoryField) == true);
+					var match = selectionNodes.FirstOrDefault(x => ((FieldNode)x).Name.Value.Equals(mandatoryField));
 					if (match is null) {
 						if (!string.IsNullOrEmpty(columnProps.FieldName)) {
 							var newMandatoryFieldNode = new FieldNode(null, new NameNode(null, columnProps.FieldName), null, new List<DirectiveNode>(), new List<ArgumentNode>(), null);
@@ -171,7 +172,7 @@ namespace CALLATIA.Db
 							// loop ends up ahead of earlier ones.
 							selectionNodes.Insert(0, newMandatoryFieldNode);
 						}
-					} else if (selectionNodes.Count > 1 && (selectionNodes[0] as FieldNode)?.Name.Value.Equals(mandatoryField) != true) {
+					} else if (selectionNodes.Count > 1 && !((FieldNode)selectionNodes[0]).Name.Value.Equals(mandatoryField)) {
 						selectionNodes.Remove(match);
 						selectionNodes.Insert(0, match); // move the mandatory field to the beginning of the selection node list
 					}
@@ -180,8 +181,8 @@ namespace CALLATIA.Db
 			// Counts leaf columns only, meaning nodes with no selection set. Nested relation
 			// fields are not counted.
 			return selectionNodes.Where(x => {
-				var set = (x as FieldNode)?.SelectionSet;
-				return x is FieldNode && (set is null || !set.Selections.Any());
+				var set = ((FieldNode)x).SelectionSet;
+				return set is null || !set.Selections.Any();
 			}).ToList().Count; // This will traverse the list and get properly count ...
 		}
 
