@@ -22,7 +22,7 @@ namespace CALLATIA.Db
         /// One static lock shared by all instances guards the lazily built caches, so building a
         /// cache on one mapper blocks building on another.
         /// </summary>
-        private static readonly object oLock = new();
+        private static readonly object cacheLock = new();
 
         private readonly DbContext DbContext;
         private readonly List<string> DbTableTypes;
@@ -43,7 +43,7 @@ namespace CALLATIA.Db
             {
                 if (_tableNameByType == null)
                 {
-                    lock (oLock)
+                    lock (cacheLock)
                     {
                         _tableNameByType = new Dictionary<Type, string>(TableMapByType.ToDictionary(kv => kv.Key, kv => kv.Value.Name));
                     }
@@ -62,15 +62,15 @@ namespace CALLATIA.Db
                     // Only tables with at least one relation get an entry, a relation without a
                     // virtual column name is left out, and a duplicate virtual column name within
                     // a table keeps the first relation.
-                    var temp = TableMapByType
+                    var relationsByTableType = TableMapByType
                         .Where(kv => kv.Value.Type != null && kv.Value.Relations != null && kv.Value.Relations.Any())
                         .ToDictionary(kv => kv.Key, kv => kv.Value.Relations.Where(x => x.VirtualColumnName != null).Select(x => (x.VirtualColumnName, x.RelatedTableType)));
 
-                    lock (oLock)
+                    lock (cacheLock)
                     {
                         // Filled first and published whole, so no reader sees a half-built cache.
                         var relatedTableTypeByVirtualColumnName = new Dictionary<Type, Dictionary<string, Type>>();
-                        foreach (var (tableType, virtualColumnNameToTableType) in temp)
+                        foreach (var (tableType, virtualColumnNameToTableType) in relationsByTableType)
                         {
                             foreach (var (virtualColumnName, relatedTableType) in virtualColumnNameToTableType)
                             {
@@ -100,7 +100,7 @@ namespace CALLATIA.Db
             {
                 if (_mandatoryFieldsByTableType == null)
                 {
-                    lock (oLock)
+                    lock (cacheLock)
                     {
                         // Keyed by FieldName, which is already unique per table, so ToDictionary
                         // here cannot hit a duplicate. Tables without mandatory fields are absent,
@@ -124,26 +124,26 @@ namespace CALLATIA.Db
             {
                 if (_columnFieldNameByGraphQLName == null)
                 {
-                    lock (oLock)
+                    lock (cacheLock)
                     {
                         // Filled first and published whole, so no reader sees a half-built cache.
                         var columnFieldNameByGraphQLName = new Dictionary<Type, Dictionary<string, string>>();
                         foreach (var (tableType, fieldNameToColumnProps) in ColumnPropsByTableTypeAndFieldName)
                         {
-                            foreach (var fieldNameToColumnProp in fieldNameToColumnProps.Values)
+                            foreach (var columnProps in fieldNameToColumnProps.Values)
                             {
                                 // Columns without a GraphQL name are skipped; if two columns share
                                 // one GraphQL name the first one seen wins, and the match ignores
                                 // case.
-                                if (!string.IsNullOrWhiteSpace(fieldNameToColumnProp.GraphQLName) && !string.IsNullOrWhiteSpace(fieldNameToColumnProp.FieldName))
+                                if (!string.IsNullOrWhiteSpace(columnProps.GraphQLName) && !string.IsNullOrWhiteSpace(columnProps.FieldName))
                                 {
                                     if (!columnFieldNameByGraphQLName.ContainsKey(tableType))
                                     {
                                         columnFieldNameByGraphQLName.Add(tableType, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
                                     }
-                                    if (!columnFieldNameByGraphQLName[tableType].ContainsKey(fieldNameToColumnProp.GraphQLName))
+                                    if (!columnFieldNameByGraphQLName[tableType].ContainsKey(columnProps.GraphQLName))
                                     {
-                                        columnFieldNameByGraphQLName[tableType].Add(fieldNameToColumnProp.GraphQLName, fieldNameToColumnProp.FieldName);
+                                        columnFieldNameByGraphQLName[tableType].Add(columnProps.GraphQLName, columnProps.FieldName);
                                     }
                                 }
                             }

@@ -344,26 +344,26 @@ namespace CALLATIA.Db
 				case SyntaxKind.ObjectField:
 					break;
 				case SyntaxKind.ObjectValue:
-					ObjectValueNode objectValuNode = node as ObjectValueNode;
-					if (objectValuNode is not null && objectValuNode.Fields is not null) {
-						foreach (var childNode in objectValuNode.Fields) {
+					ObjectValueNode objectValueNode = node as ObjectValueNode;
+					if (objectValueNode is not null && objectValueNode.Fields is not null) {
+						foreach (var childNode in objectValueNode.Fields) {
 							ExtractSqlFilters(filterStatus, (ObjectFieldNode)childNode, result);
 						}
 					}
 					return filterStatus;
 				case SyntaxKind.IntValue: // SqlFilterObjectType.SqlValue, 
-					var intValue = node as IntValueNode;
+					var intValueNode = node as IntValueNode;
 					// Integers are boxed as long, and list integers become List<long>, which
 					// matches the cast in AppendQueryFilter.
-					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(int), (long)Convert.ToInt64(intValue.Value), filterStatus.IsCaseSensitive);
+					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(int), (long)Convert.ToInt64(intValueNode.Value), filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.FloatValue:
-					var floatValue = node as FloatValueNode;
-					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(double), Convert.ToDouble(floatValue.Value, CultureInfo.InvariantCulture), filterStatus.IsCaseSensitive);
+					var floatValueNode = node as FloatValueNode;
+					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(double), Convert.ToDouble(floatValueNode.Value, CultureInfo.InvariantCulture), filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.StringValue: // SqlFilterObjectType.SqlValue, 
-					var stringValuNode = node as StringValueNode;
-					var dateDummyValue = DateTime.MinValue;
+					var stringValueNode = node as StringValueNode;
+					var dateValue = DateTime.MinValue;
 					// Reset per value: the status is shared by the items of an and/or group.
 					filterStatus.IsDateType = false;
 					if (filterStatus.Column is not null) {
@@ -371,45 +371,45 @@ namespace CALLATIA.Db
 						// "date" whose value parses as a DateTime is bound as a DateTime, not as a
 						// string.
 						if (filterStatus.Column.EndsWith("time", StringComparison.OrdinalIgnoreCase) || filterStatus.Column.EndsWith("date", StringComparison.OrdinalIgnoreCase)) {
-							filterStatus.IsDateType = DateTime.TryParse(stringValuNode.Value, out dateDummyValue);
+							filterStatus.IsDateType = DateTime.TryParse(stringValueNode.Value, out dateValue);
 						}
 					}
-					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(string), filterStatus.IsDateType ? dateDummyValue : stringValuNode.Value, filterStatus.IsCaseSensitive);
+					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(string), filterStatus.IsDateType ? dateValue : stringValueNode.Value, filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.BooleanValue: // SqlFilterObjectType.SqlValue, 
-					var booleanValuNode = node as BooleanValueNode;
-					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(bool), booleanValuNode.Value, filterStatus.IsCaseSensitive);
+					var booleanValueNode = node as BooleanValueNode;
+					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(bool), booleanValueNode.Value, filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.NullValue: // SqlFilterObjectType.SqlValue, 
 					AppendQueryFilter(filterStatus, result.SqlQuery, null, null, filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.EnumValue: // SqlFilterObjectType.SqlValue, 
-					var enumValuNode = node as EnumValueNode;
-					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(string), Convert.ToString(enumValuNode.Value), filterStatus.IsCaseSensitive);
+					var enumValueNode = node as EnumValueNode;
+					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(string), Convert.ToString(enumValueNode.Value), filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.ListValue: // SqlFilterObjectType.SqlValue, 
-					var listValuNode = node as ListValueNode;
-					if (listValuNode is not null && listValuNode.Items is not null && listValuNode.Items.Any()) {
+					var listValueNode = node as ListValueNode;
+					if (listValueNode is not null && listValueNode.Items is not null && listValueNode.Items.Any()) {
 						// The first item decides the element type, and all items are converted to
 						// it. A list whose first item is null adds no condition.
-						switch (listValuNode.Items[0].Kind) {
+						switch (listValueNode.Items[0].Kind) {
 							case SyntaxKind.NullValue:
 								break;
 							case SyntaxKind.IntValue:
-								var intValues = listValuNode.Items.Select(x => Convert.ToInt64(x.Value)).ToList();
+								var intValues = listValueNode.Items.Select(x => Convert.ToInt64(x.Value)).ToList();
 								AppendQueryFilter(filterStatus, result.SqlQuery, typeof(int), intValues, filterStatus.IsCaseSensitive);
 								break;
 							case SyntaxKind.StringValue:
 							case SyntaxKind.EnumValue:
-								var stringValues = listValuNode.Items.Select(x => Convert.ToString(x.Value)).ToList();
+								var stringValues = listValueNode.Items.Select(x => Convert.ToString(x.Value)).ToList();
 								AppendQueryFilter(filterStatus, result.SqlQuery, typeof(string), stringValues, filterStatus.IsCaseSensitive);
 								break;
 							case SyntaxKind.BooleanValue:
-								var boolValues = listValuNode.Items.Select(x => Convert.ToBoolean(x.Value)).ToList();
+								var boolValues = listValueNode.Items.Select(x => Convert.ToBoolean(x.Value)).ToList();
 								AppendQueryFilter(filterStatus, result.SqlQuery, typeof(bool), boolValues, filterStatus.IsCaseSensitive);
 								break;
 							case SyntaxKind.FloatValue:
-								var floatValues = listValuNode.Items.Select(x => Convert.ToDouble(x.Value, CultureInfo.InvariantCulture)).ToList();
+								var floatValues = listValueNode.Items.Select(x => Convert.ToDouble(x.Value, CultureInfo.InvariantCulture)).ToList();
 								AppendQueryFilter(filterStatus, result.SqlQuery, typeof(double), floatValues, filterStatus.IsCaseSensitive);
 								break;
 						}
