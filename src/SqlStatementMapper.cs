@@ -85,7 +85,6 @@ namespace CALLATIA.Db
 			if (selections is null) {
 				return;
 			}
-			var resultColumnsAdded = 0;
 			cntTables++;
 			// The list is copied because IncludeMandatoryFields inserts and reorders nodes, and
 			// the caller's list must stay unchanged. Fragment spreads and inline fragments are left
@@ -96,7 +95,7 @@ namespace CALLATIA.Db
 			// column after mandatory fields are added.
 			SetIncludedTables(result.IncludedTables, tableType, resultColumnsAdded_Mandatory);
 			foreach (var selection in selectionNodes) {
-				resultColumnsAdded += GetSqlColumnsFromSelection(selection, tableType, result, excludedColumns, ref cntTables, useTableAlias, useColumnAlias);
+				GetSqlColumnsFromSelection(selection, tableType, result, excludedColumns, ref cntTables, useTableAlias, useColumnAlias);
 			}
 		}
 
@@ -128,7 +127,7 @@ namespace CALLATIA.Db
 					}
 					GetSqlColumnsFromSelectionNodes(field.SelectionSet.Selections, type, useTableAlias, useColumnAlias, result, excludedColumns, ref cntTables); // recursive call for related elements
 				} else { // columns mapping
-					var name = field?.Name.Value;
+					var name = field.Name.Value;
 					if (name != null) {
 						var (columnName, columnAlias, tableProps) = GetColumnAlias(tableType, name, useColumnAlias);
 						// The lookup is retried with the table name removed from the front of the
@@ -183,7 +182,7 @@ namespace CALLATIA.Db
 			return selectionNodes.Where(x => {
 				var set = ((FieldNode)x).SelectionSet;
 				return set is null || !set.Selections.Any();
-			}).ToList().Count; // This will traverse the list and get properly count ...
+			}).Count();
 		}
 
 		private bool SetSplitMarkerColumn(List<string> splitMarkerColumns, Type relatedTableType, int cntTables, ColumnProps columnProps)
@@ -191,7 +190,7 @@ namespace CALLATIA.Db
 			// Only nested tables (cntTables > 1) get a marker, and only from their mandatory
 			// column with Order 1. The root table never adds one.
 			if (cntTables > 1 && columnProps.Order is 1 && !string.IsNullOrEmpty(columnProps.Name)) {
-				var (columnName, columnAlias, tableProps) = GetColumnAlias(relatedTableType, columnProps.FieldName, useColumnAlias: true);
+				var (_, columnAlias, _) = GetColumnAlias(relatedTableType, columnProps.FieldName, useColumnAlias: true);
 				if (!string.IsNullOrEmpty(columnAlias)) {
 					splitMarkerColumns.Add(columnAlias);
 					return true;
@@ -232,7 +231,7 @@ namespace CALLATIA.Db
 					return (columnName, columnAlias, tableProps);
 				}
 			}
-			if (useColumnAlias == true && columnAlias is null) {
+			if (useColumnAlias && columnAlias is null) {
 				tableProps = ContextMapper.GetTableProps(tableType);
 				if (tableProps is not null && columnName is not null) {
 					// Example: prefix "o_" and column "id" give "o_id". Column "o_id" already has
@@ -309,9 +308,8 @@ namespace CALLATIA.Db
 			SqlFiltersGenerationResult result = new() {
 				SqlQuery = baseQuery ?? new(),
 			};
-			// This instance is never used. Each top-level field starts from its own new
-			// FilterStatus, so state does not leak between sibling filters.
-			var filterStatus = new FilterStatus();
+			// Each top-level field starts from its own new FilterStatus, so state does not leak
+			// between sibling filters.
 			if (sqlFilters is not null) {
 				foreach (var child in sqlFilters.Fields) {
 					ExtractSqlFilters(new(), child, result);
@@ -324,7 +322,7 @@ namespace CALLATIA.Db
 					result.SqlQuery = result.SqlQuery.Clone().ClearComponent("select"); // By simplicity we include "select *" in the base query string and filters are appended as "where" clauses
 				}
 				if (result.SqlQuery.HasComponent("from")) {
-					result.SqlQuery = result.SqlQuery.Clone().ClearComponent("from"); // By simplicity we include "select *" in the base query string and filters are appended as "where" clauses
+					result.SqlQuery = result.SqlQuery.Clone().ClearComponent("from");
 				}
 			}
 			return result;
@@ -347,21 +345,21 @@ namespace CALLATIA.Db
 					ObjectValueNode objectValueNode = node as ObjectValueNode;
 					if (objectValueNode is not null && objectValueNode.Fields is not null) {
 						foreach (var childNode in objectValueNode.Fields) {
-							ExtractSqlFilters(filterStatus, (ObjectFieldNode)childNode, result);
+							ExtractSqlFilters(filterStatus, childNode, result);
 						}
 					}
 					return filterStatus;
-				case SyntaxKind.IntValue: // SqlFilterObjectType.SqlValue, 
+				case SyntaxKind.IntValue:
 					var intValueNode = node as IntValueNode;
 					// Integers are boxed as long, and list integers become List<long>, which
 					// matches the cast in AppendQueryFilter.
-					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(int), (long)Convert.ToInt64(intValueNode.Value), filterStatus.IsCaseSensitive);
+					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(int), Convert.ToInt64(intValueNode.Value), filterStatus.IsCaseSensitive);
 					return filterStatus;
 				case SyntaxKind.FloatValue:
 					var floatValueNode = node as FloatValueNode;
 					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(double), Convert.ToDouble(floatValueNode.Value, CultureInfo.InvariantCulture), filterStatus.IsCaseSensitive);
 					return filterStatus;
-				case SyntaxKind.StringValue: // SqlFilterObjectType.SqlValue, 
+				case SyntaxKind.StringValue:
 					var stringValueNode = node as StringValueNode;
 					var dateValue = DateTime.MinValue;
 					// Reset per value: the status is shared by the items of an and/or group.
@@ -376,18 +374,18 @@ namespace CALLATIA.Db
 					}
 					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(string), filterStatus.IsDateType ? dateValue : stringValueNode.Value, filterStatus.IsCaseSensitive);
 					return filterStatus;
-				case SyntaxKind.BooleanValue: // SqlFilterObjectType.SqlValue, 
+				case SyntaxKind.BooleanValue:
 					var booleanValueNode = node as BooleanValueNode;
 					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(bool), booleanValueNode.Value, filterStatus.IsCaseSensitive);
 					return filterStatus;
-				case SyntaxKind.NullValue: // SqlFilterObjectType.SqlValue, 
+				case SyntaxKind.NullValue:
 					AppendQueryFilter(filterStatus, result.SqlQuery, null, null, filterStatus.IsCaseSensitive);
 					return filterStatus;
-				case SyntaxKind.EnumValue: // SqlFilterObjectType.SqlValue, 
+				case SyntaxKind.EnumValue:
 					var enumValueNode = node as EnumValueNode;
 					AppendQueryFilter(filterStatus, result.SqlQuery, typeof(string), Convert.ToString(enumValueNode.Value), filterStatus.IsCaseSensitive);
 					return filterStatus;
-				case SyntaxKind.ListValue: // SqlFilterObjectType.SqlValue, 
+				case SyntaxKind.ListValue:
 					var listValueNode = node as ListValueNode;
 					if (listValueNode is not null && listValueNode.Items is not null && listValueNode.Items.Any()) {
 						// The first item decides the element type, and all items are converted to
@@ -433,7 +431,7 @@ namespace CALLATIA.Db
 			if (columnProps is not null) {
 				segmentMatched = true;
 				filterStatus.TableAlias = ContextMapper.GetTableAlias(TableType);
-				filterStatus.Column = columnProps?.Name;
+				filterStatus.Column = columnProps.Name;
 				filterStatus.SegmentType = SqlFilterObjectType.SqlColumn;
 				result.Columns.Add(new SqlColumnProps() { ColumnName = filterStatus.Column ?? "", TableAlias = filterStatus.TableAlias });
 				ExtractSqlFilters(filterStatus, field?.Value, result);
@@ -541,7 +539,7 @@ namespace CALLATIA.Db
 					filterStatus.TableAlias = ContextMapper.GetTableAlias(queryFilterProps.TableType);
 					// Without a ColumnName, the filter's field name minus its "filter_" part is
 					// used as the column.
-					filterStatus.Column = queryFilterProps?.ColumnName ?? queryFilterProps.FieldName.Replace("filter_", "");
+					filterStatus.Column = queryFilterProps.ColumnName ?? queryFilterProps.FieldName.Replace("filter_", "");
 					filterStatus.SegmentType = SqlFilterObjectType.SqlColumn;
 					result.Filters.Add(new SqlFilterProps() { FilterName = filterStatus.Column, TableType = queryFilterProps.TableType, TableAlias = filterStatus.TableAlias });
 					ExtractSqlFilters(filterStatus, field?.Value, result);
@@ -564,18 +562,14 @@ namespace CALLATIA.Db
 					case SqlFilterOperations.NotIn:
 						if (valueType is not null) {
 							if (valueType == typeof(int)) {
-								var values = ((List<long>)value);
 								// Not(true) negates only the next condition, which gives NOT IN.
-								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, values);
+								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, (List<long>)value);
 							} else if (valueType == typeof(string)) {
-								var values = ((List<string>)value);
-								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, values);
+								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, (List<string>)value);
 							} else if (valueType == typeof(bool)) {
-								var values = ((List<bool>)value);
-								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, values);
+								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, (List<bool>)value);
 							} else if (valueType == typeof(double)) {
-								var values = ((List<double>)value);
-								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, values);
+								query.Not(filterStatus.Operation == SqlFilterOperations.NotIn).WhereIn(column, (List<double>)value);
 							}
 						}
 						break;
@@ -756,7 +750,7 @@ namespace CALLATIA.Db
 			// The named bindings are copied into Dapper parameters so the placeholders in the
 			// string resolve when the query runs.
 			if (res?.NamedBindings?.Count > 0) {
-				foreach (var (key, value) in res?.NamedBindings ?? null) {
+				foreach (var (key, value) in res.NamedBindings) {
 					dynamicParameters.Add(key, value);
 				}
 			}
