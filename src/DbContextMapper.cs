@@ -45,7 +45,7 @@ namespace CALLATIA.Db
                 {
                     lock (cacheLock)
                     {
-                        _tableNameByType = new Dictionary<Type, string>(TableMapByType.ToDictionary(kv => kv.Key, kv => kv.Value.Name));
+                        _tableNameByType = TableMapByType.ToDictionary(kv => kv.Key, kv => kv.Value.Name);
                     }
                 }
                 return _tableNameByType;
@@ -237,9 +237,8 @@ namespace CALLATIA.Db
 
                 // A virtual table may have no name and is added all the same. A type seen twice
                 // makes Add throw.
-                TableMapByType.Add(tableType, new TableProps { Name = tableName });
-
-                var tableProps = TableMapByType[tableType] ?? throw new KeyNotFoundException($"No tableProps for table type \"{tableType.Name}\" found");
+                var tableProps = new TableProps { Name = tableName };
+                TableMapByType.Add(tableType, tableProps);
 
                 tableProps.Alias = tableAliasAttr.Alias;
                 tableProps.Schema = tableAliasAttr.Schema;
@@ -376,7 +375,7 @@ namespace CALLATIA.Db
                             // Entries may be separated by comma, semicolon or pipe; each entry is
                             // "local operator foreign", e.g. "CustomerId = Id" gives local
                             // CustomerId, operator "=", foreign Id.
-                            var splitValues = tableMappingAttr.RelationsMap.Split(new char[] { ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
+                            var splitValues = tableMappingAttr.RelationsMap.Split(new char[] { ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries);
 
                             for (var i = 0; i < splitValues.Length; i++)
                             {

@@ -17,7 +17,6 @@ namespace CALLATIA.Db
         private string? _filterName;
         private Type? _tableType;
         private FilterType _filterType;
-        private object? _filterOptions;
         public string PropertyName { get; private set; }
 
         private TableManifestationType _manifestationType = TableManifestationType.Query;
@@ -66,7 +65,7 @@ namespace CALLATIA.Db
         /// </summary>
         public QueryFilterProps ToQueryFilterProps()
         {
-            var props = new QueryFilterProps
+            return new QueryFilterProps
             {
                 ColumnName = this.ColumnName,
                 FilterName = this.FilterName,
@@ -76,8 +75,6 @@ namespace CALLATIA.Db
                 FilterOptions = this.FilterOptions,
                 ManifestationType = this.ManifestationType,
             };
-
-            return props;
         }
     }
 }

@@ -57,11 +57,7 @@ namespace CALLATIA.Db
             else
             {
                 // GetProperty matches public properties only and is case-sensitive.
-                if (item?.GetType()?.GetProperty(propertyName) is not null)
-                {
-                    return true;
-                }
-                return false;
+                return item?.GetType().GetProperty(propertyName) is not null;
             }
         }
 
