@@ -13,7 +13,7 @@ namespace CALLATIA.Db
         public string? GraphQLName { get; set; }
         public bool IsMandatory { get; set; }
         /// <summary>
-        /// Order presumably positions the column in generated output.
+        /// On a mandatory column of a nested table, Order 1 makes its alias a split marker column.
         /// </summary>
         public int Order { get; set; }
         public System.Type? Type { get; set; }

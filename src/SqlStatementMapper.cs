@@ -90,10 +90,10 @@ namespace CALLATIA.Db
 			// the caller's list must stay unchanged. Fragment spreads and inline fragments are left
 			// out, so every node in the copy is a field.
 			var selectionNodes = new List<ISelectionNode>(selections.OfType<FieldNode>());
-			var resultColumnsAdded_Mandatory = IncludeMandatoryFields(result.SplitMarkerColumns, tableType, selectionNodes, cntTables);
+			var leafColumnCount = IncludeMandatoryFields(result.SplitMarkerColumns, tableType, selectionNodes, cntTables);
 			// A table is recorded as included only when its selection set has at least one leaf
 			// column after mandatory fields are added.
-			SetIncludedTables(result.IncludedTables, tableType, resultColumnsAdded_Mandatory);
+			SetIncludedTables(result.IncludedTables, tableType, leafColumnCount);
 			foreach (var selection in selectionNodes) {
 				GetSqlColumnsFromSelection(selection, tableType, result, excludedColumns, ref cntTables, useTableAlias, useColumnAlias);
 			}
